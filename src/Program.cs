@@ -7,6 +7,8 @@ class Program
 {
     private static readonly Random rng = new Random();
     private static readonly string pipeName = "QuorumAttachPipe";
+    // The pipe thread and the main loop both print; each coloured line is written whole.
+    private static readonly object consoleLock = new object();
 
     static void Main()
     {
@@ -95,24 +97,30 @@ class Program
 
     static void Tag(string tag, ConsoleColor tagColor, string msg, ConsoleColor msgColor)
     {
-        Console.ForegroundColor = tagColor;
-        Console.Write(tag);
-        // Resetting here keeps the separating space in the default colour.
-        Console.ResetColor();
-        Console.Write(" ");
-        Console.ForegroundColor = msgColor;
-        Console.WriteLine(msg);
-        Console.ResetColor();
+        lock (consoleLock)
+        {
+            Console.ForegroundColor = tagColor;
+            Console.Write(tag);
+            // Resetting here keeps the separating space in the default colour.
+            Console.ResetColor();
+            Console.Write(" ");
+            Console.ForegroundColor = msgColor;
+            Console.WriteLine(msg);
+            Console.ResetColor();
+        }
     }
 
     static void WriteLineColored(string left, ConsoleColor leftColor, string right, ConsoleColor rightColor)
     {
-        Console.ForegroundColor = leftColor;
-        Console.Write(left);
-        Console.ResetColor();
-        Console.ForegroundColor = rightColor;
-        Console.WriteLine(right);
-        Console.ResetColor();
+        lock (consoleLock)
+        {
+            Console.ForegroundColor = leftColor;
+            Console.Write(left);
+            Console.ResetColor();
+            Console.ForegroundColor = rightColor;
+            Console.WriteLine(right);
+            Console.ResetColor();
+        }
     }
 
     static string RandHexPtr()
