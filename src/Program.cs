@@ -129,7 +129,6 @@ class Program
         // is like "0x00012345`0000ABCD".
         ulong hi = (ulong)rng.Next(0x10000, 0x7FFF0000);
         uint lo = (uint)rng.Next(int.MinValue, int.MaxValue);
-        lo &= 0xFFFFFFFF;
         return $"0x{hi:X8}`{lo:X8}";
     }
 
